@@ -171,12 +171,12 @@ namespace PELDEBEX.Library.ChannelLibrary
 
 				var dataFile = Path.Combine(tempDir, "Data");
 
-				Log.LogDebug("Begin extract {0} zip file: {1}", zipFile);
+				Log.LogDebug("Begin extract zip file: {0}", zipFile);
 				try
 				{
 					var zipService = new ZipService();
 					zipService.ExtractToDirectory(zipFile, tempDir);
-					Log.LogDebug("Extract {0} zip file: {1} to directory: {2} success", zipFile, tempDir);
+					Log.LogDebug("Extract zip file: {0} to directory: {1} success", zipFile, tempDir);
 				}
 				catch (Exception ex)
 				{
@@ -186,17 +186,17 @@ namespace PELDEBEX.Library.ChannelLibrary
 
 				if (!File.Exists(dataFile))
 				{
-					Log.LogDebug("Data file not exists in zip file: {0}, file:{1}", dataFile);
+					Log.LogDebug("Data file not exists in zip file: {0}, file:{1}", zipFile, dataFile);
 					throw new Exception("File '" + dataFile + "' do not exists");
 				}
 
-				Log.LogDebug("Begin deserialize {0} data file: {0}", dataFile);
+				Log.LogDebug("Begin deserialize data file: {0}", dataFile);
 
 				var binaryFormatter = new BinaryFormatter();
 				using (var file = File.Open(dataFile, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					var ret = binaryFormatter.Deserialize(file);
-					Log.LogDebug("Deserialize {0} data file: {1}, type of {2} success", dataFile, ret.GetType().Name);
+					Log.LogDebug("Deserialize data file: {0}, type of {1} success", dataFile, ret.GetType().Name);
 					return ret;
 				}
 			}
@@ -355,12 +355,12 @@ namespace PELDEBEX.Library.ChannelLibrary
 				var dataFile = Path.Combine(tempDir, "Data");
 				var indexFile = Path.Combine(tempDir, "Index");
 
-				Log.LogDebug("Begin extract {0} zip file: {1}", zipFile);
+				Log.LogDebug("Begin extract zip file: {0}", zipFile);
 				try
 				{
 					var zipService = new ZipService();
 					zipService.ExtractToDirectory(zipFile, tempDir);
-					Log.LogDebug("Extract {0} zip file: {1} to directory: {2} success", zipFile, tempDir);
+					Log.LogDebug("Extract zip file: {0} to directory: {1} success", zipFile, tempDir);
 				}
 				catch (Exception ex)
 				{
@@ -370,13 +370,13 @@ namespace PELDEBEX.Library.ChannelLibrary
 
 				if (!File.Exists(dataFile))
 				{
-					Log.LogDebug("Data file not exists in zip file: {0}, file:{1}", dataFile);
+					Log.LogDebug("Data file not exists in zip file: {0}, file:{1}", zipFile, dataFile);
 					throw new Exception("File '" + dataFile + "' do not exists");
 				}
 
 				if (!File.Exists(indexFile))
 				{
-					Log.LogDebug("Index file not exists in zip file: {0}, file:{1}", indexFile);
+					Log.LogDebug("Index file not exists in zip file: {0}, file:{1}", zipFile, indexFile);
 					throw new Exception("File '" + indexFile + "' do not exists");
 				}
 
@@ -397,7 +397,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 						using (var file = File.Open(dataFile, FileMode.Open, FileAccess.Read, FileShare.Read))
 						{
 							var result = receipt(file, indexBf);
-							Log.LogDebug("Deserialize {0} data file: {1}, type of {2} success", dataFile, typeof(T).Name);
+							Log.LogDebug("Deserialize data file: {0}, type of {1} success", dataFile, typeof(T).Name);
 							return result;
 						}
 					}

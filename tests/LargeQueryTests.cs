@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Microsoft.Extensions.Logging;
 using PELDEBEX.Library.ChannelLibrary;
 using PELDEBEX.ServerCluster.CustomException;
 using PELDEBEX.Utils.Common;
@@ -131,6 +133,32 @@ namespace PELDEBEX.Library.ChannelLibrary.Tests
             Assert.Equal("7top", back.Id + back.Name);
             Assert.Equal(row.Children.Select(r => r.Id + r.Name), back.Children.Select(r => r.Id + r.Name));
             Assert.False(File.Exists(zipFile));
+        }
+
+        [Fact]
+        public void DebugLogging_KeepsResultsAndErrors()
+        {
+            var log = typeof(LargeQuery).GetField("Log", BindingFlags.NonPublic | BindingFlags.Static);
+            var old = log.GetValue(null);
+            log.SetValue(null, LoggerFactory.Create(b => b.AddConsole().SetMinimumLevel(LogLevel.Debug)).CreateLogger("LargeQuery"));
+            try
+            {
+                var list = Enumerable.Range(0, Max).ToList();
+                Assert.Equal(list, (List<int>)LargeQuery.Deserialize(ZipOf(() => LargeQuery.HandleList(list))));
+                Assert.Equal(Max, LargeQuery.CustomDeserializeList<Row>(ZipOf(() => LargeQuery.HandleCustomList(Rows(Max)))).Count);
+
+                // a zip with no entries: only the end of central directory record
+                var emptyZip = Path.Combine(m_folder, "empty.zip");
+                var noEntries = new byte[] { 0x50, 0x4B, 5, 6 }.Concat(new byte[18]).ToArray();
+                File.WriteAllBytes(emptyZip, noEntries);
+                Assert.EndsWith("Data' do not exists", Assert.ThrowsAny<Exception>(() => LargeQuery.Deserialize(emptyZip)).Message);
+                File.WriteAllBytes(emptyZip, noEntries);
+                Assert.EndsWith("Data' do not exists", Assert.ThrowsAny<Exception>(() => LargeQuery.CustomDeserializeList<Row>(emptyZip)).Message);
+            }
+            finally
+            {
+                log.SetValue(null, old);
+            }
         }
 
         [Fact]
