@@ -14,7 +14,7 @@ using PELDEBEX.Utils.Zip;
 namespace PELDEBEX.Library.ChannelLibrary
 {
 	/// <summary>
-	/// For mating large query result
+	/// For formatting large query result
 	/// </summary>
 	public static class LargeQuery
 	{
@@ -220,7 +220,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 				return null;
 			}
 
-			return CustomSerializeObjectInternal<T>(list, CustomReceipt<T>);
+			return CustomSerializeObjectInternal<T>(list, CustomList<T>);
 		}
 
 		/// <summary>
@@ -231,7 +231,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 		public static IList<T> CustomDeserializeList<T>(string zipFile)
 			where T : ICustomBinarySerializable
 		{
-			return (IList<T>)CustomDeserializeInternal<T>(zipFile, CustomDeserializeReceipt<T>);
+			return (IList<T>)CustomDeserializeInternal<T>(zipFile, CustomDeserializeList<T>);
 		}
 
 		/// <summary>
@@ -335,10 +335,10 @@ namespace PELDEBEX.Library.ChannelLibrary
 		/// 
 		/// </summary>
 		/// <param name="zipFile"></param>
-		/// <param name="receipt"></param>
+		/// <param name="deserialize"></param>
 		/// <typeparam name="T"></typeparam>
 		/// <returns></returns>
-		private static object CustomDeserializeInternal<T>(string zipFile, Func<FileStream, CustomBinaryFormatter, object> receipt)
+		private static object CustomDeserializeInternal<T>(string zipFile, Func<FileStream, CustomBinaryFormatter, object> deserialize)
 			where T : ICustomBinarySerializable
 		{
 			string tempDir = null;
@@ -396,7 +396,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 					{
 						using (var file = File.Open(dataFile, FileMode.Open, FileAccess.Read, FileShare.Read))
 						{
-							var result = receipt(file, indexBf);
+							var result = deserialize(file, indexBf);
 							Log.LogDebug("Deserialize data file: {0}, type of {1} success", dataFile, typeof(T).Name);
 							return result;
 						}
@@ -434,7 +434,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 		/// <param name="indexBf"></param>
 		/// <param name="file"></param>
 		/// <typeparam name="T"></typeparam>
-		private static void CustomReceipt<T>(object o, CustomBinaryFormatter indexBf, FileStream file)
+		private static void CustomList<T>(object o, CustomBinaryFormatter indexBf, FileStream file)
 			where T : ICustomBinarySerializable
 		{
 			var l = (IList<T>)o;
@@ -464,7 +464,7 @@ namespace PELDEBEX.Library.ChannelLibrary
 		/// <param name="binaryFormatter"></param>
 		/// <typeparam name="T"></typeparam>
 		/// <returns></returns>
-		private static object CustomDeserializeReceipt<T>(FileStream file, CustomBinaryFormatter binaryFormatter)
+		private static object CustomDeserializeList<T>(FileStream file, CustomBinaryFormatter binaryFormatter)
 			where T : ICustomBinarySerializable
 		{
 			IList<T> list = new List<T>();
